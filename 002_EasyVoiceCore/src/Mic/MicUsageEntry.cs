@@ -1,0 +1,6 @@
+namespace EasyVoice.Core.Mic;
+
+/// <summary>
+/// Equality compares both AppKey, case-sensitively, and LastUsedTimeStop.
+/// </summary>
+public readonly record struct MicUsageEntry(string AppKey, long LastUsedTimeStop);
