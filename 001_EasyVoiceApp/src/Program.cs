@@ -15,7 +15,9 @@ static class Program
 
         Application.EnableVisualStyles();
         Application.SetCompatibleTextRenderingDefault(false);
+#if NETCOREAPP
         Application.SetHighDpiMode(HighDpiMode.PerMonitorV2);
+#endif
 
         Application.Run(new TrayApplicationContext());
         // Keeps the mutex reachable for the whole message loop, so the single-instance guard

@@ -98,7 +98,7 @@ public sealed class TrayApplicationContext : ApplicationContext
         var engineMenu = new ToolStripMenuItem("Движок распознавания");
         _voskItem = new ToolStripMenuItem("Vosk (офлайн)", null, (_, _) => SetEngine(SpeechEngineKind.Vosk));
         _whisperItem = new ToolStripMenuItem("Whisper (локально)", null, (_, _) => SetEngine(SpeechEngineKind.Whisper));
-        _winhItem = new ToolStripMenuItem("Win+H (встроенная)", null, (_, _) => SetEngine(SpeechEngineKind.WinHShim));
+        _winhItem = new ToolStripMenuItem("Win+H (встроенная)", null, (_, _) => SetEngine(SpeechEngineKind.WindowsVoiceTyping));
         engineMenu.DropDownItems.AddRange(new ToolStripItem[] { _voskItem, _whisperItem, _winhItem });
 
         var modelsMenu = new ToolStripMenuItem("Модели");
@@ -145,7 +145,7 @@ public sealed class TrayApplicationContext : ApplicationContext
     {
         _voskItem!.Checked = _settings.Engine == SpeechEngineKind.Vosk;
         _whisperItem!.Checked = _settings.Engine == SpeechEngineKind.Whisper;
-        _winhItem!.Checked = _settings.Engine == SpeechEngineKind.WinHShim;
+        _winhItem!.Checked = _settings.Engine == SpeechEngineKind.WindowsVoiceTyping;
     }
 
     /// <summary>

@@ -11,7 +11,7 @@ public static class ModelStateStore
     /// Enums are stored by name, so reordering SpeechEngineKind members does not corrupt an
     /// existing file, but renaming one does.
     /// </summary>
-    private static readonly JsonSerializerOptions Options = new()
+    internal static readonly JsonSerializerOptions Options = new()
     {
         WriteIndented = true,
         PropertyNameCaseInsensitive = true,

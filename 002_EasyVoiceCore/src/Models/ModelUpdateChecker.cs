@@ -6,12 +6,12 @@ namespace EasyVoice.Core.Models;
 
 public enum UpdateStatus { NotInstalled, UpToDate, UpdateAvailable, Unknown }
 
-/// <summary>Freshness validators for a remote/catalog asset fetched with a single HEAD.</summary>
-public readonly record struct RemoteValidators(string? ETag, string? LastModified, long? Size);
-
 /// <summary>Checks whether a catalog model differs from what is installed.</summary>
 public sealed class ModelUpdateChecker
 {
+    /// <summary>Shared with <see cref="ModelDownloader"/>'s own client.</summary>
+    internal const string UserAgent = "EasyVoice/1.0";
+
     private readonly HttpClient _http;
 
     public ModelUpdateChecker(HttpClient? http = null)
@@ -22,7 +22,7 @@ public sealed class ModelUpdateChecker
     private static HttpClient CreateDefaultClient()
     {
         var client = new HttpClient { Timeout = TimeSpan.FromSeconds(30) };
-        client.DefaultRequestHeaders.UserAgent.ParseAdd("EasyVoice/1.0");
+        client.DefaultRequestHeaders.UserAgent.ParseAdd(UserAgent);
         return client;
     }
 
