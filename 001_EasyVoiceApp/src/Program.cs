@@ -19,7 +19,9 @@ static class Program
         Application.SetHighDpiMode(HighDpiMode.PerMonitorV2);
 #endif
 
-        Application.Run(new TrayApplicationContext());
+        // Disposed after the loop ends, so the tray icon, hotkey and timers are released.
+        using var context = new TrayApplicationContext();
+        Application.Run(context);
         // Keeps the mutex reachable for the whole message loop, so the single-instance guard
         // cannot be collected early.
         GC.KeepAlive(singleInstance);

@@ -1,9 +1,11 @@
 using System.Runtime.InteropServices;
 using EasyVoice.App.Dictation;
 using EasyVoice.App.Input;
+using EasyVoice.App.Mic;
 using EasyVoice.App.Speech;
 using EasyVoice.Core.Settings;
 using EasyVoice.Core.Speech;
+using Microsoft.Win32;
 
 namespace EasyVoice.Tests;
 
@@ -94,6 +96,26 @@ public sealed class AppTests
             var error = Assert.Throws<InvalidOperationException>(engine.Start);
             Assert.Contains("«Модели»", error.Message);
         }
+    }
+
+    [Fact]
+    public void MicMonitorReportsAnotherProgramHoldingTheMicrophoneUntilDisabled()
+    {
+        string entry = MicMonitor.ConsentKey + @"\NonPackaged\C:#Tests#recorder-" + Guid.NewGuid().ToString("N") + ".exe";
+        using (RegistryKey key = Registry.CurrentUser.CreateSubKey(entry))
+            key.SetValue("LastUsedTimeStop", 0L, RegistryValueKind.QWord);
+        var reports = new System.Collections.Concurrent.BlockingCollection<bool>();
+        using var monitor = new MicMonitor();
+        monitor.MicUsageChanged += reports.Add;
+        try
+        {
+            monitor.SetEnabled(true);
+            Assert.True(reports.TryTake(out bool inUse, 5000) && inUse);
+            monitor.SetEnabled(false);
+            Assert.True(reports.TryTake(out inUse, 5000));
+            Assert.False(inUse);
+        }
+        finally { Registry.CurrentUser.DeleteSubKeyTree(entry); }
     }
 
     [DllImport("libc")] private static extern int dup(int fd);

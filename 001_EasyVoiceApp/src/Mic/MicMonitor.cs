@@ -61,7 +61,7 @@ public sealed class MicMonitor : IDisposable
         {
             using RegistryKey? key = root.OpenSubKey(app);
             if (key is null) continue;
-            if (app == "NonPackaged")
+            if (string.Equals(app, "NonPackaged", StringComparison.OrdinalIgnoreCase))
             {
                 foreach (string exe in key.GetSubKeyNames())
                 {
