@@ -1,7 +1,7 @@
 /* Stand-in for Windows' user32.dll, which does not exist under Mono: only the functions
  * NativeMethods declares. Mono resolves "user32.dll" to libuser32.so beside the program.
  * Build: gcc -shared -fPIC -o libuser32.so user32.c
- * Hotkeys always register (no WM_HOTKEY ever comes); SendInput prints each key event to stderr. */
+ * Hotkeys always register (no WM_HOTKEY ever comes); each call and key event is printed to stderr. */
 #include <stdint.h>
 #include <stdio.h>
 
@@ -13,9 +13,17 @@ typedef struct { int32_t dx, dy; uint32_t mouseData, dwFlags, time; void *dwExtr
 typedef struct { uint16_t wVk, wScan; uint32_t dwFlags, time; void *dwExtraInfo; } KEYBDINPUT;
 typedef struct { uint32_t type; union { MOUSEINPUT mi; KEYBDINPUT ki; } u; } INPUT;
 
-int RegisterHotKey(void *hwnd, int id, unsigned fsModifiers, unsigned vk) { return 1; }
+int RegisterHotKey(void *hwnd, int id, unsigned fsModifiers, unsigned vk)
+{
+    fprintf(stderr, "RegisterHotKey: id %d modifiers 0x%X vk 0x%02X\n", id, fsModifiers, vk);
+    return 1;
+}
 
-int UnregisterHotKey(void *hwnd, int id) { return 1; }
+int UnregisterHotKey(void *hwnd, int id)
+{
+    fprintf(stderr, "UnregisterHotKey: id %d\n", id);
+    return 1;
+}
 
 unsigned SendInput(unsigned count, const INPUT *inputs, int size)
 {
