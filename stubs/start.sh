@@ -4,8 +4,8 @@
 # model servers) and runs the program on $DISPLAY; the server stops when the program exits.
 set -euo pipefail
 root=$(cd "$(dirname "$0")/.." && pwd)
-out=$root/001_EasyVoiceApp/bin/Debug/net48
-dotnet build "$root/001_EasyVoiceApp/EasyVoice.App.csproj" -nologo -v q
+out=$root/EasyVoice.App/bin/Debug/net48
+dotnet build "$root/EasyVoice.App/EasyVoice.App.csproj" -nologo -v q
 gcc -shared -fPIC -o "$out/libuser32.so" "$root/stubs/user32.c"
 
 # Small files under the catalog's file names; kept between runs, so touching one offers an update.
