@@ -73,7 +73,7 @@ public sealed class TrayController : IDisposable
         });
     }
 
-    /// <summary>Индикатор активной диктовки (режим подтверждения, требование 4).</summary>
+    /// <summary>Индикатор активной диктовки (режим подтверждения).</summary>
     public void SetDictating(bool on)
     {
         RunUi(() =>

@@ -4,7 +4,7 @@ using EasyVoice.Core.Settings;
 namespace EasyVoice.App.UI;
 
 /// <summary>
-/// Диалог переназначения горячей клавиши: захват произвольной комбинации (требование 1).
+/// Диалог переназначения горячей клавиши: захват произвольной комбинации.
 /// Чистый UI, никакой логики распознавания.
 /// </summary>
 public sealed class HotkeyDialog : Form
