@@ -1,4 +1,3 @@
-using EasyVoice.App.Input;
 using EasyVoice.Core.Settings;
 
 namespace EasyVoice.App.UI;

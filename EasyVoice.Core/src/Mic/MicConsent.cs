@@ -1,5 +1,3 @@
-using Microsoft.Win32;
-
 namespace EasyVoice.Core.Mic;
 
 /// <summary>Pure consent-store parsing/classification, split out so it is unit-testable without a

@@ -1,6 +1,4 @@
 using System.Net.Http;
-using System.Net.Http.Headers;
-using EasyVoice.Core.Speech;
 
 namespace EasyVoice.Core.Models;
 
